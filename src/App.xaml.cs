@@ -1,0 +1,3 @@
+using System.Windows;
+namespace MCStudio;
+public partial class App : Application { }

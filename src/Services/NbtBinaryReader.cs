@@ -1,0 +1,253 @@
+using System.Buffers.Binary;
+using System.IO;
+using System.IO.Compression;
+using System.Text;
+
+namespace MCStudio.Services;
+
+public abstract class NbtTag
+{
+    public abstract byte Type { get; }
+}
+
+public sealed class NbtByte : NbtTag
+{
+    public sbyte Value;
+    public NbtByte(sbyte v) { Value = v; }
+    public override byte Type => 1;
+}
+
+public sealed class NbtShort : NbtTag
+{
+    public short Value;
+    public NbtShort(short v) { Value = v; }
+    public override byte Type => 2;
+}
+
+public sealed class NbtInt : NbtTag
+{
+    public int Value;
+    public NbtInt(int v) { Value = v; }
+    public override byte Type => 3;
+}
+
+public sealed class NbtLong : NbtTag
+{
+    public long Value;
+    public NbtLong(long v) { Value = v; }
+    public override byte Type => 4;
+}
+
+public sealed class NbtFloat : NbtTag
+{
+    public float Value;
+    public NbtFloat(float v) { Value = v; }
+    public override byte Type => 5;
+}
+
+public sealed class NbtDouble : NbtTag
+{
+    public double Value;
+    public NbtDouble(double v) { Value = v; }
+    public override byte Type => 6;
+}
+
+public sealed class NbtString : NbtTag
+{
+    public string Value;
+    public NbtString(string v) { Value = v ?? ""; }
+    public override byte Type => 8;
+}
+
+public sealed class NbtByteArray : NbtTag
+{
+    public byte[] Value;
+    public NbtByteArray(byte[] v) { Value = v; }
+    public override byte Type => 7;
+}
+
+public sealed class NbtIntArray : NbtTag
+{
+    public int[] Value;
+    public NbtIntArray(int[] v) { Value = v; }
+    public override byte Type => 11;
+}
+
+public sealed class NbtLongArray : NbtTag
+{
+    public long[] Value;
+    public NbtLongArray(long[] v) { Value = v; }
+    public override byte Type => 12;
+}
+
+public sealed class NbtList : NbtTag
+{
+    public byte ElementType;
+    public List<NbtTag> Items = new();
+    public NbtList(byte elementType = 0) { ElementType = elementType; }
+    public override byte Type => 9;
+}
+
+public sealed class NbtCompound : NbtTag
+{
+    public List<KeyValuePair<string, NbtTag>> Items = new();
+
+    public override byte Type => 10;
+
+    public NbtTag? this[string key]
+    {
+        get
+        {
+            foreach (var kv in Items)
+            {
+                if (kv.Key == key) return kv.Value;
+            }
+            return null;
+        }
+        set
+        {
+            if (value == null) { Remove(key); return; }
+            for (var i = 0; i < Items.Count; i++)
+            {
+                if (Items[i].Key == key) { Items[i] = new KeyValuePair<string, NbtTag>(key, value); return; }
+            }
+            Items.Add(new KeyValuePair<string, NbtTag>(key, value));
+        }
+    }
+
+    public bool Remove(string key) => Items.RemoveAll(kv => kv.Key == key) > 0;
+    public bool Contains(string key) => Items.Any(kv => kv.Key == key);
+
+    public NbtCompound? GetCompound(string key) => this[key] as NbtCompound;
+    public NbtList? GetList(string key) => this[key] as NbtList;
+    public string GetString(string key, string def = "") => this[key] is NbtString s ? s.Value : def;
+    public int GetInt(string key, int def = 0) => this[key] switch
+    {
+        NbtInt i => i.Value,
+        NbtShort s => s.Value,
+        NbtByte b => b.Value,
+        NbtLong l => (int)l.Value,
+        _ => def
+    };
+    public float GetFloat(string key, float def = 0) => this[key] switch
+    {
+        NbtFloat f => f.Value,
+        NbtDouble d => (float)d.Value,
+        NbtInt i => i.Value,
+        _ => def
+    };
+    public double GetDouble(string key, double def = 0) => this[key] switch
+    {
+        NbtDouble d => d.Value,
+        NbtFloat f => f.Value,
+        NbtInt i => i.Value,
+        _ => def
+    };
+    public long GetLong(string key, long def = 0) => this[key] switch
+    {
+        NbtLong l => l.Value,
+        NbtInt i => i.Value,
+        _ => def
+    };
+    public bool GetBool(string key, bool def = false) => this[key] is NbtByte b ? b.Value != 0 : def;
+}
+
+internal ref struct NbtBinaryReader
+{
+    private readonly ReadOnlySpan<byte> _data;
+    private int _pos;
+
+    public NbtBinaryReader(ReadOnlySpan<byte> data)
+    {
+        _data = data;
+        _pos = 0;
+    }
+
+    private byte Byte() => _data[_pos++];
+
+    private ReadOnlySpan<byte> Take(int count)
+    {
+        var s = _data.Slice(_pos, count);
+        _pos += count;
+        return s;
+    }
+
+    private short Int16() => BinaryPrimitives.ReadInt16BigEndian(Take(2));
+    private int Int32() => BinaryPrimitives.ReadInt32BigEndian(Take(4));
+    private long Int64() => BinaryPrimitives.ReadInt64BigEndian(Take(8));
+    private string Str()
+    {
+        var len = BinaryPrimitives.ReadUInt16BigEndian(Take(2));
+        return len == 0 ? "" : Encoding.UTF8.GetString(Take(len));
+    }
+
+    public NbtCompound ReadRoot()
+    {
+        if (_data.Length == 0) return new NbtCompound();
+        var type = Byte();
+        if (type == 0) return new NbtCompound();
+        _ = Str(); // root name
+        if (type != 10) throw new System.IO.InvalidDataException("NBT 根标签不是 Compound");
+        return (NbtCompound)Payload(10)!;
+    }
+
+    private NbtTag? Payload(byte type) => type switch
+    {
+        1 => new NbtByte((sbyte)Byte()),
+        2 => new NbtShort(Int16()),
+        3 => new NbtInt(Int32()),
+        4 => new NbtLong(Int64()),
+        5 => new NbtFloat(BitConverter.Int32BitsToSingle(Int32())),
+        6 => new NbtDouble(BitConverter.Int64BitsToDouble(Int64())),
+        7 => new NbtByteArray(Take(Int32()).ToArray()),
+        8 => new NbtString(Str()),
+        9 => ListPayload(),
+        10 => CompoundPayload(),
+        11 => IntArrayPayload(),
+        12 => LongArrayPayload(),
+        _ => null
+    };
+
+    private NbtList ListPayload()
+    {
+        var elemType = Byte();
+        var count = Int32();
+        var list = new NbtList(elemType);
+        for (var i = 0; i < count; i++)
+        {
+            var t = Payload(elemType);
+            if (t != null) list.Items.Add(t);
+        }
+        return list;
+    }
+
+    private NbtCompound CompoundPayload()
+    {
+        var c = new NbtCompound();
+        while (true)
+        {
+            var type = Byte();
+            if (type == 0) break;
+            var name = Str();
+            var t = Payload(type);
+            if (t != null) c.Items.Add(new KeyValuePair<string, NbtTag>(name, t));
+        }
+        return c;
+    }
+
+    private NbtIntArray IntArrayPayload()
+    {
+        var count = Int32();
+        var arr = new int[count];
+        for (var i = 0; i < count; i++) arr[i] = Int32();
+        return new NbtIntArray(arr);
+    }
+
+    private NbtLongArray LongArrayPayload()
+    {
+        var count = Int32();
+        var arr = new long[count];
+        for (var i = 0; i < count; i++) arr[i] = Int64();
+        return new NbtLongArray(arr);
+    }
+}
