@@ -115,7 +115,7 @@ public class ServerInstaller
     }
 
     /// <summary>官方 properties 转义规则。</summary>
-    private static string Escape(string value)
+    internal static string Escape(string value)
     {
         var sb = new StringBuilder(value.Length);
         foreach (char c in value)

@@ -1,11 +1,6 @@
 namespace MCStudio.Services;
 
 /// <summary>
-/// Secret marks a value an editor should mask, such as the RCON password.
-/// </summary>
-public enum PropKind { Text, Int, Bool, Enum, Secret }
-
-/// <summary>
 /// Default and Options are stored as the raw strings written to server.properties. Options is used
 /// only for Enum.
 /// </summary>

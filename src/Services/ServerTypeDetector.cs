@@ -6,8 +6,6 @@ using System.Text.Json;
 
 namespace MCStudio.Services;
 
-public enum ServerKind { Unknown, Vanilla, Paper, Purpur, Spigot, Forge, NeoForge, Fabric }
-
 /// <summary>
 /// 自动识别服务端类型。优先读各家启动器的特征文件，
 /// 再读 jar 包的清单。识别结果同时决定启动命令是
