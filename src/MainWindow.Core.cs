@@ -241,6 +241,62 @@ public partial class MainWindow
         await RunBackupAsync(_selected.Profile, auto: false);
     }
 
+    // ---------------- 导入 ----------------
+    void BtnImport_Click(object sender, RoutedEventArgs e)
+    {
+        if (_busy) return;
+        var dialog = new Microsoft.Win32.OpenFolderDialog { Title = "选择已有的服务器目录，或放着多个服务器的上级目录", Multiselect = false };
+        if (dialog.ShowDialog(this) != true) return;
+        var folder = dialog.FolderName;
+        if (ServerImporter.LooksLikeServer(folder))
+        {
+            ImportServer(folder);
+            return;
+        }
+        var found = ServerImporter.Scan(folder);
+        if (found.Count == 0)
+        {
+            ShowToast("这个目录里没有找到服务端");
+            return;
+        }
+        if (found.Count == 1)
+        {
+            ImportServer(found[0].Dir);
+            return;
+        }
+        var list = new StackPanel();
+        foreach (var c in found)
+        {
+            var row = new Button { Style = Res("SoftButton"), HorizontalContentAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 0, 0, 6) };
+            row.Content = new TextBlock { Text = $"{c.Name} · {c.KindLabel} {c.Version} · 端口 {c.Port} · {(c.HasWorld ? "有存档" : "没有存档")}" };
+            row.Click += (_, _) =>
+            {
+                HideOverlay();
+                ImportServer(c.Dir);
+            };
+            list.Children.Add(row);
+        }
+        ShowOverlay($"找到 {found.Count} 个服务器，选一个导入", list, 620, ("取消", false, HideOverlay));
+    }
+
+    /// <summary>已经在列表里的目录只选中，不重复添加。</summary>
+    void ImportServer(string dir)
+    {
+        var existing = _config.Profiles.FirstOrDefault(x => string.Equals(x.Dir.TrimEnd('\\', '/'), dir.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase));
+        if (existing != null)
+        {
+            SelectProfile(existing);
+            ShowToast("这个服务器已经在列表里了");
+            return;
+        }
+        var p = ServerImporter.Import(dir);
+        _config.Profiles.Add(p);
+        SelectProfile(p);
+        SaveConfig();
+        AppendLogFor(p.Id, $"已导入 {p.Dir}（{TypeOf(p).Label} {p.Version}）", LogKind.Success);
+        ShowToast("已导入 " + p.Name);
+    }
+
     // ---------------- 玩家列表 ----------------
     void LoadPlayers(ServerProfile p)
     {
