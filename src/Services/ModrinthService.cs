@@ -19,6 +19,7 @@ public sealed class ModVersionResult
 public static class ModrinthService
 {
     private static readonly HttpClient Http = CreateClient();
+    private static string ApiRoot => Environment.GetEnvironmentVariable("MODRINTH_API_URL") ?? "https://api.modrinth.com";
 
     private static HttpClient CreateClient()
     {
@@ -49,7 +50,7 @@ public static class ModrinthService
         if (!string.IsNullOrWhiteSpace(gameVersion))
             facets.Add($"[\"versions:{gameVersion}\"]");
 
-        var url = "https://api.modrinth.com/v2/search" +
+        var url = $"{ApiRoot}/v2/search" +
             $"?query={Uri.EscapeDataString(query ?? "")}&limit={limit}&index=relevance" +
             $"&facets={Uri.EscapeDataString("[" + string.Join(",", facets) + "]")}";
         var json = await Http.GetStringAsync(url, token);
@@ -80,7 +81,7 @@ public static class ModrinthService
             parameters.Add("loaders=" + Uri.EscapeDataString("[" + string.Join(",", loaders.Select(l => $"\"{l}\"")) + "]"));
         if (!string.IsNullOrWhiteSpace(gameVersion))
             parameters.Add("game_versions=" + Uri.EscapeDataString($"[\"{gameVersion}\"]"));
-        var url = $"https://api.modrinth.com/v2/project/{projectId}/version" +
+        var url = $"{ApiRoot}/v2/project/{projectId}/version" +
                   (parameters.Count > 0 ? "?" + string.Join("&", parameters) : "");
         var json = await Http.GetStringAsync(url, token);
         using var doc = JsonDocument.Parse(json);

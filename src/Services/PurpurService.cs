@@ -10,6 +10,7 @@ public static class PurpurService
     /// request.
     /// </summary>
     private static readonly HttpClient Http = CreateClient();
+    private static string ApiRoot => Environment.GetEnvironmentVariable("PURPUR_API_URL") ?? "https://api.purpurmc.org";
 
     private static HttpClient CreateClient()
     {
@@ -26,13 +27,13 @@ public static class PurpurService
         try
         {
             // The version is escaped so it stays a single path segment in the URL.
-            string json = await Http.GetStringAsync($"https://api.purpurmc.org/v2/purpur/{Uri.EscapeDataString(minecraftVersion)}", token);
+            string json = await Http.GetStringAsync($"{ApiRoot}/v2/purpur/{Uri.EscapeDataString(minecraftVersion)}", token);
             using var doc = System.Text.Json.JsonDocument.Parse(json);
             if (!doc.RootElement.TryGetProperty("builds", out var builds)) return null;
             if (!builds.TryGetProperty("latest", out var latest)) return null;
             string? build = latest.GetString();
             if (string.IsNullOrWhiteSpace(build)) return null;
-            return $"https://api.purpurmc.org/v2/purpur/{Uri.EscapeDataString(minecraftVersion)}/{build}/download";
+            return $"{ApiRoot}/v2/purpur/{Uri.EscapeDataString(minecraftVersion)}/{build}/download";
         }
         catch { return null; }
     }

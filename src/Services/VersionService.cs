@@ -11,7 +11,7 @@ namespace MCStudio.Services;
 
 public class VersionService
 {
-    private const string ManifestUrl = "https://piston-meta.mojang.com/mc/game/version_manifest_v2.json";
+    private static string ManifestUrl => Environment.GetEnvironmentVariable("VERSION_MANIFEST_URL") ?? "https://piston-meta.mojang.com/mc/game/version_manifest_v2.json";
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(35) };
     private VersionManifestCache? _cache;
     private static readonly TimeSpan CacheAge = TimeSpan.FromHours(6);
