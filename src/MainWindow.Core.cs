@@ -70,6 +70,8 @@ public partial class MainWindow
         UpdateEmptyState();
         UpdateLanText();
         _ = LoadVersionsAsync(_config.LastVersion);
+        // Selecting a server does not save by itself; closing keeps the last one for next time.
+        Closed += (_, _) => SaveConfig();
     }
 
     /// <summary>先找 JAVA_HOME 里的 java，再找 PATH 上的；能跑 java -version 才算找到。</summary>
