@@ -14,7 +14,7 @@ public class ServiceTests
         var p = new ServerProfile
         {
             Dir = TestSupport.NewTempDir(), Port = 25577, MaxPlayers = 7, Gamemode = "creative", Difficulty = "hard",
-            OnlineMode = false, Pvp = false, Motd = "§a方块 = 服务器: 欢迎!#1 \\ end", Seed = "-42", LevelName = "my world", ViewDistance = 12,
+            OnlineMode = false, Pvp = false, Motd = "  §a方块 = 服务器: 欢迎!#1 \\ end", Seed = "-42", LevelName = "my world", ViewDistance = 12,
         };
         ServerInstaller.WriteConfigs(p);
 

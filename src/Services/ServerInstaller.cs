@@ -128,6 +128,8 @@ public class ServerInstaller
                 case '=': sb.Append(@"\="); break;
                 case '#': sb.Append(@"\#"); break;
                 case '!': sb.Append(@"\!"); break;
+                // A leading space would be trimmed by the reader, e.g. a centred MOTD, so it is escaped.
+                case ' ' when sb.Length == 0: sb.Append(@"\ "); break;
                 case '\n': sb.Append(@"\n"); break;
                 default:
                     if (c < 32 || c > 126) sb.Append($"\\u{(int)c:X4}");
