@@ -212,6 +212,8 @@ public partial class MainWindow
         UpdateBackupSettingsUi(p);
         LoadBackupsPage(p);
         LoadPlayers(p);
+        LoadPropertiesPage(p);
+        LoadModsPage(p);
     }
 
     /// <summary>新建草稿：取消选中，表单回到新方案的默认值，控制台清空。</summary>
@@ -228,6 +230,8 @@ public partial class MainWindow
         LoadPlayers(draft);
         UpdateStatusUi();
         UpdateLanText();
+        LoadPropertiesPage(null);
+        LoadModsPage(null);
     }
 
     void LoadBackupsPage(ServerProfile p)
