@@ -127,16 +127,19 @@ namespace MCStudio.Services
         {
             // All entries for this slot are removed first, so there is at most one item per slot;
             // a blank id or a count of zero or less leaves the slot empty.
+            var old = Inventory.FirstOrDefault(i => i.Slot == slot);
             Inventory.RemoveAll(i => i.Slot == slot);
             if (string.IsNullOrWhiteSpace(id) || count <= 0) return;
-            Inventory.Add(new ItemStackInfo { Slot = slot, Id = id.Trim(), Count = count });
+            // Same id: the stored compound is kept so its other tags (enchantments, damage...) survive.
+            Inventory.Add(new ItemStackInfo { Slot = slot, Id = id.Trim(), Count = count, Source = old?.Id == id.Trim() ? old.Source : null });
         }
 
         public void SetEnder(int slot, string id, int count)
         {
+            var old = EnderItems.FirstOrDefault(i => i.Slot == slot);
             EnderItems.RemoveAll(i => i.Slot == slot);
             if (string.IsNullOrWhiteSpace(id) || count <= 0) return;
-            EnderItems.Add(new ItemStackInfo { Slot = slot, Id = id.Trim(), Count = count });
+            EnderItems.Add(new ItemStackInfo { Slot = slot, Id = id.Trim(), Count = count, Source = old?.Id == id.Trim() ? old.Source : null });
         }
 
         public void Save()
@@ -174,7 +177,7 @@ namespace MCStudio.Services
                 {
                     info.Source["Count"] = old is NbtByte ? new NbtByte((sbyte)Math.Clamp(info.Count, 0, 127)) : new NbtInt(info.Count);
                 }
-                else if (Modern || info.Source == null)
+                else if (Modern)
                 {
                     c["count"] = new NbtInt(info.Count);
                     // Modern items need a components compound, so an empty one is added when it is
