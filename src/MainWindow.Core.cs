@@ -361,6 +361,8 @@ public partial class MainWindow
 
     Style Res(string key) => (Style)FindResource(key);
 
+    static Brush ResBrush(string key) => (Brush)Application.Current.Resources[key];
+
     // ---------------- MOTD 颜色代码 ----------------
     static readonly Brush[] MotdColors =
     {

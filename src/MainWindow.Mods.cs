@@ -27,8 +27,6 @@ public partial class MainWindow
     // request (or after another server was selected) is dropped instead of overwriting the lists.
     int _modsRequest;
 
-    static Brush ResBrush(string key) => (Brush)Application.Current.Resources[key];
-
     static TextBlock ModsNote(string text) => new()
     {
         Text = text, FontSize = 11, Foreground = ResBrush("MutedBrush"), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(2, 4, 2, 4),

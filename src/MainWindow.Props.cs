@@ -16,8 +16,6 @@ public partial class MainWindow
     // The server whose settings the page shows; null when the page only shows the hint.
     ServerProfile? _propsProfile;
 
-    static Brush PropBrush(string key) => (Brush)Application.Current.Resources[key];
-
     // ---------------- 构建页面 ----------------
     void LoadPropertiesPage(ServerProfile? p)
     {
@@ -28,7 +26,7 @@ public partial class MainWindow
         var path = p is null || string.IsNullOrWhiteSpace(p.Dir) ? null : Path.Combine(p.Dir, "server.properties");
         if (p is null || path is null || !File.Exists(path))
         {
-            PropsPanel.Children.Add(new TextBlock { Text = "还没有 server.properties，先创建或启动一次服务器", FontSize = 12, Foreground = PropBrush("MutedBrush"), Margin = new Thickness(0, 8, 0, 0) });
+            PropsPanel.Children.Add(new TextBlock { Text = "还没有 server.properties，先创建或启动一次服务器", FontSize = 12, Foreground = ResBrush("MutedBrush"), Margin = new Thickness(0, 8, 0, 0) });
             return;
         }
         _propsProfile = p;
@@ -39,7 +37,7 @@ public partial class MainWindow
         save.Click += (_, _) => SaveProperties();
         DockPanel.SetDock(save, Dock.Right);
         header.Children.Add(save);
-        header.Children.Add(new TextBlock { Text = "修改 server.properties，保存后重启服务器生效。", FontSize = 11.5, Foreground = PropBrush("SubTextBrush"), VerticalAlignment = VerticalAlignment.Center });
+        header.Children.Add(new TextBlock { Text = "修改 server.properties，保存后重启服务器生效。", FontSize = 11.5, Foreground = ResBrush("SubTextBrush"), VerticalAlignment = VerticalAlignment.Center });
         PropsPanel.Children.Add(header);
 
         foreach (var group in ServerPropertySchema.GroupOrder)
@@ -61,7 +59,7 @@ public partial class MainWindow
         var label = new StackPanel { Margin = new Thickness(0, 2, 12, 0) };
         label.Children.Add(new TextBlock { Text = def.Label, FontSize = 12 });
         if (def.Hint.Length > 0)
-            label.Children.Add(new TextBlock { Text = def.Hint, FontSize = 10.5, Foreground = PropBrush("MutedBrush"), TextWrapping = TextWrapping.Wrap });
+            label.Children.Add(new TextBlock { Text = def.Hint, FontSize = 10.5, Foreground = ResBrush("MutedBrush"), TextWrapping = TextWrapping.Wrap });
         row.Children.Add(label);
 
         FrameworkElement right = editor;
