@@ -372,6 +372,8 @@ namespace MCStudio
         private void ServerList_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (ServerList.SelectedItem is not ServerItem item) return;
+            // SelectProfile sets _selected before the list selection and renders by itself.
+            if (item == _selected) return;
             _selected = item;
             RenderServer(item.Profile);
         }
