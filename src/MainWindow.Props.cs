@@ -98,8 +98,8 @@ public partial class MainWindow
                 var secret = new PasswordBox { Password = value, Padding = new Thickness(6, 4, 6, 4) };
                 return (secret, () => secret.Password);
             default:
+                // Int boxes take a typed '-' (several keys use -1); SaveProperties checks the number.
                 var box = new TextBox { Style = Res("InputBox"), Text = value };
-                if (def.Kind == PropKind.Int) box.PreviewTextInput += NumericOnly;
                 return (box, () => box.Text);
         }
     }

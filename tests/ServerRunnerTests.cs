@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests;
 
-/// <summary>ServerRunner against the stand-in game server (stubs/game-server), started with the real java.</summary>
+/// <summary>ServerRunner against the stand-in game server (stubs/game-server), started with the real java; and the port check the start button uses.</summary>
 public class ServerRunnerTests
 {
     // Generous: the machine may be busy, and a JVM start can take several seconds there.
@@ -94,6 +94,18 @@ public class ServerRunnerTests
 
         Assert.StartsWith("无法启动 Java：", ex.Message);
         Assert.Equal(ServerState.Stopped, runner.State);
+    }
+
+    [Fact]
+    public void IsPortListening_follows_a_listener_on_the_port()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+
+        Assert.True(NetworkService.IsPortListening(port));
+        listener.Stop();
+        Assert.False(NetworkService.IsPortListening(port));
     }
 
     // ---------------- Helpers ----------------
