@@ -43,13 +43,13 @@ public class ServiceTests
         File.WriteAllText(Path.Combine(world, "level.dat"), "level");
         File.WriteAllText(Path.Combine(world, "region", "r.0.0.mca"), "chunks");
         File.WriteAllText(Path.Combine(world, "session.lock"), "lock");
-        var reports = new List<double>();
+        var reports = new Collect<double>();
 
-        var first = await BackupService.CreateAsync(dir, "world", new SyncProgress(reports.Add));
+        var first = await BackupService.CreateAsync(dir, "world", reports);
 
         using (var zip = ZipFile.OpenRead(first.Path))
             Assert.Equal(new[] { "world/level.dat", "world/region/r.0.0.mca" }, zip.Entries.Select(e => e.FullName).Order());
-        Assert.Equal(100, reports.Last());
+        Assert.Equal(100, reports.Items.Last());
         Assert.EndsWith("KB", first.SizeText);
 
         // Three more backups, given distinct times so the order does not hang on the clock.
@@ -140,10 +140,4 @@ public class ServiceTests
     [InlineData(3000, 2048, 100)]
     public void DownloadProgress_Percent(long received, long total, double expected)
         => Assert.Equal(expected, new DownloadProgress(received, total).Percent);
-
-    /// <summary>Reports on the calling thread, unlike Progress&lt;T&gt;, so the list is complete when CreateAsync returns.</summary>
-    sealed class SyncProgress(Action<double> report) : IProgress<double>
-    {
-        public void Report(double value) => report(value);
-    }
 }

@@ -29,3 +29,10 @@ static class TestSupport
     /// <summary>The stand-in game server jar, built by the test project.</summary>
     public static string StandInJar => Path.Combine(RepoRoot, "stubs", "game-server", "out", "server.jar");
 }
+
+/// <summary>Keeps every report on the calling thread, unlike Progress&lt;T&gt;, so the list is complete when the call returns.</summary>
+sealed class Collect<T> : IProgress<T>
+{
+    public List<T> Items { get; } = [];
+    public void Report(T value) => Items.Add(value);
+}

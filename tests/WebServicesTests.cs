@@ -39,12 +39,6 @@ public class WebServicesTests(WebServicesFixture fx) : IClassFixture<WebServices
 
     static readonly ServerTypeInfo Fabric = new() { Kind = ServerKind.Fabric };
 
-    sealed class Collect<T> : IProgress<T>
-    {
-        public List<T> Items { get; } = [];
-        public void Report(T value) => Items.Add(value);
-    }
-
     // ---------- versions ----------
     [Fact]
     public async Task Versions_ReleasesNewestFirst_SnapshotsOnlyWhenAsked()
