@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Text.Json;
 using MCStudio.Models;
 using MCStudio.Services;
@@ -131,5 +134,30 @@ public class WebServicesTests(WebServicesFixture fx) : IClassFixture<WebServices
         Assert.Equal(Path.Combine(mods, "evil.jar"), await ModrinthService.DownloadAsync(climbing, mods));
         var parent = new ModVersionResult { DownloadUrl = version.DownloadUrl, FileName = ".." };
         await Assert.ThrowsAsync<InvalidDataException>(() => ModrinthService.DownloadAsync(parent, mods));
+    }
+
+    [Fact]
+    public async Task Modrinth_DownloadCutOffPartwayLeavesNoJar()
+    {
+        // A server that promises 100000 bytes and closes after 1000, like a connection lost partway.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var serve = Task.Run(async () =>
+        {
+            using var client = await listener.AcceptTcpClientAsync();
+            var stream = client.GetStream();
+            var request = "";
+            var buffer = new byte[4096];
+            int n;
+            while (!request.Contains("\r\n\r\n") && (n = await stream.ReadAsync(buffer)) > 0) request += Encoding.ASCII.GetString(buffer, 0, n);
+            await stream.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 100000\r\n\r\n" + new string('x', 1000)));
+        });
+        var mods = Path.Combine(TestSupport.NewTempDir(), "mods");
+        var version = new ModVersionResult { DownloadUrl = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/cut.jar", FileName = "cut.jar" };
+
+        await Assert.ThrowsAnyAsync<IOException>(() => ModrinthService.DownloadAsync(version, mods));
+        await serve;
+        listener.Stop();
+        Assert.False(File.Exists(Path.Combine(mods, "cut.jar")));
     }
 }

@@ -141,7 +141,10 @@ public static class ModrinthService
         response.EnsureSuccessStatusCode();
         var total = response.Content.Headers.ContentLength ?? version.Size;
         await using var source = await response.Content.ReadAsStreamAsync(token);
-        await using var targetStream = File.Create(target);
+        // Data goes to a .downloading file first, so a cancelled or broken transfer never leaves a
+        // partial jar under the name the server loads.
+        var tmp = target + ".downloading";
+        await using var targetStream = File.Create(tmp);
         var buffer = new byte[81920];
         long read = 0;
         int count;
@@ -151,6 +154,8 @@ public static class ModrinthService
             read += count;
             if (total > 0) progress?.Report(read * 100.0 / total);
         }
+        await targetStream.DisposeAsync();
+        File.Move(tmp, target, true);
         return target;
     }
 }
