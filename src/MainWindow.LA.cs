@@ -265,7 +265,8 @@ public partial class MainWindow
         if (IsRunning(p, out var runner))
             runner!.SendCommand((state.IsOp ? "deop " : "op ") + name);
         else
-            PlayerAdminService.SetOp(p.Dir, name, uuid, !state.IsOp);
+            try { PlayerAdminService.SetOp(p.Dir, name, uuid, !state.IsOp); }
+            catch (Exception ex) { ShowToast("修改 ops.json 失败：" + ex.Message); return; }
         // The toast and the refresh are based on the state read before the change. The 700 ms
         // delay gives a running server time to write its JSON file before GetState reads it again.
         ShowToast(state.IsOp ? "已取消 " + name + " 的 OP" : "已把 " + name + " 设为 OP");
@@ -283,7 +284,8 @@ public partial class MainWindow
         if (IsRunning(p, out var runner))
             runner!.SendCommand("whitelist " + (state.IsWhitelisted ? "remove" : "add") + " " + name);
         else
-            PlayerAdminService.SetWhitelist(p.Dir, name, uuid, !state.IsWhitelisted);
+            try { PlayerAdminService.SetWhitelist(p.Dir, name, uuid, !state.IsWhitelisted); }
+            catch (Exception ex) { ShowToast("修改 whitelist.json 失败：" + ex.Message); return; }
         ShowToast(state.IsWhitelisted ? "已把 " + name + " 移出白名单" : "已把 " + name + " 加入白名单");
         await Task.Delay(700);
         RefreshPlayerAdminState();
@@ -308,7 +310,9 @@ public partial class MainWindow
         if (state.IsBanned)
         {
             if (IsRunning(p, out var runner)) runner!.SendCommand("pardon " + name);
-            else PlayerAdminService.SetBanned(p.Dir, name, uuid, false, "由方块工坊封禁");
+            else
+                try { PlayerAdminService.SetBanned(p.Dir, name, uuid, false, "由方块工坊封禁"); }
+                catch (Exception ex) { ShowToast("修改 banned-players.json 失败：" + ex.Message); return; }
             ShowToast("已解封 " + name);
             await Task.Delay(700);
             RefreshPlayerAdminState();
@@ -318,7 +322,9 @@ public partial class MainWindow
         ShowConfirm("封禁玩家", "会把 " + name + " 加入封禁名单并踢下线，确定吗？", "封禁", () =>
         {
             if (IsRunning(p, out var runner)) runner!.SendCommand("ban " + name + " 由服务器管理员封禁");
-            else PlayerAdminService.SetBanned(p.Dir, name, uuid, true, "由方块工坊封禁");
+            else
+                try { PlayerAdminService.SetBanned(p.Dir, name, uuid, true, "由方块工坊封禁"); }
+                catch (Exception ex) { ShowToast("修改 banned-players.json 失败：" + ex.Message); return; }
             ShowToast("已封禁 " + name);
             // The delay continuation runs off the UI thread, so the refresh is marshalled back
             // through the Dispatcher.

@@ -101,6 +101,12 @@ public class ServiceTests
         var off = PlayerAdminService.GetState(dir, "Steve", "u-1");
         Assert.False(off.IsOp || off.IsWhitelisted || off.IsBanned);
 
+        // A file the running server is halfway through writing is left as it is, not replaced.
+        var ops = Path.Combine(dir, "ops.json");
+        File.WriteAllText(ops, "[{\"uuid\":\"u-2\",\"name\":\"Alex\",\"level\":4},{\"uu");
+        Assert.ThrowsAny<System.Text.Json.JsonException>(() => PlayerAdminService.SetOp(dir, "Steve", "u-1", true));
+        Assert.EndsWith("{\"uu", File.ReadAllText(ops));
+
         var file = Path.Combine(dir, "u-1.dat");
         File.WriteAllText(file, "nbt");
         var saved = PlayerAdminService.ExportPlayer(dir, new PlayerEntry { Name = "Steve", FilePath = file });

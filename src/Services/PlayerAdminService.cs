@@ -89,25 +89,22 @@ namespace MCStudio.Services
         {
             try
             {
-                // A missing file, empty text, invalid JSON or a non-array root all give an empty
-                // array. Saving after such a fallback replaces the unreadable content.
+                // A missing file or empty text gives an empty array. A file that cannot be read or
+                // parsed (locked, or half written by the running server) throws, so a later save
+                // never replaces entries it could not see.
                 if (!File.Exists(path)) return new JsonArray();
                 var text = File.ReadAllText(path).Trim();
                 if (text.Length == 0) return new JsonArray();
-                return JsonNode.Parse(text) as JsonArray ?? new JsonArray();
+                return JsonNode.Parse(text) as JsonArray ?? throw new InvalidDataException(Path.GetFileName(path) + " 不是 JSON 数组");
             }
-            catch { return new JsonArray(); }
+            catch (FileNotFoundException) { return new JsonArray(); }
         }
 
         static void SaveArray(string path, JsonArray array)
         {
-            try
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-                // Writes UTF-8 without a byte order mark. Write errors are ignored silently.
-                File.WriteAllText(path, array.ToJsonString(WriteOptions), new UTF8Encoding(false));
-            }
-            catch { }
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            // Writes UTF-8 without a byte order mark. A write error reaches the caller.
+            File.WriteAllText(path, array.ToJsonString(WriteOptions), new UTF8Encoding(false));
         }
 
         static bool Matches(JsonNode node, string name, string uuid)
@@ -123,7 +120,11 @@ namespace MCStudio.Services
         }
 
         static bool Exists(string path, string name, string uuid)
-            => LoadArray(path).Any(node => Matches(node, name, uuid));
+        {
+            // Only for display: an unreadable file counts as not listing the player.
+            try { return LoadArray(path).Any(node => Matches(node, name, uuid)); }
+            catch { return false; }
+        }
 
         static void Upsert(string path, string name, string uuid, Action<JsonObject>? fill)
         {
