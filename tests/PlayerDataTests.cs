@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using MCStudio.Services;
 using Xunit;
 
@@ -28,7 +29,9 @@ public class PlayerDataTests
         var inv = new NbtList(NbtType.Compound);
         inv.Items.AddRange(items);
         root["Inventory"] = inv;
-        root["EnderItems"] = new NbtList(NbtType.Compound) { Items = { Item(2, "minecraft:apple", 5, modern) } };
+        var apple = Item(2, "minecraft:apple", 5, modern);
+        apple["tag"] = new NbtCompound { ["display"] = new NbtString("Snack") };
+        root["EnderItems"] = new NbtList(NbtType.Compound) { Items = { apple } };
         root["abilities"] = new NbtCompound { ["flying"] = new NbtByte(1) };
         var path = Path.Combine(TestSupport.NewTempDir(), "0123456789abcdef0123456789abcdef.dat");
         NbtFile.Write(path, root);
@@ -92,6 +95,7 @@ public class PlayerDataTests
         var data = PlayerData.Load(path);
         Assert.True(data.Modern);
         data.SetInventory(100, "minecraft:iron_boots", 1);
+        data.SetEnder(2, "minecraft:apple", 9);
         data.GameMode = 1;
         data.Save();
 
@@ -102,5 +106,23 @@ public class PlayerDataTests
         Assert.IsType<NbtInt>(boots["count"]);
         Assert.Null(boots["Count"]);
         Assert.NotNull(boots.GetCompound("components"));
+        var apple = (NbtCompound)NbtFile.Read(path).GetList("EnderItems")!.Items.Single();
+        Assert.Equal((9, "Snack"), (apple.GetInt("count"), apple.GetCompound("tag")!.GetString("display")));
+    }
+
+    [Fact]
+    public void Strings_are_written_in_the_modified_UTF8_the_game_reads()
+    {
+        var path = Path.Combine(TestSupport.NewTempDir(), "p.dat");
+        NbtFile.Write(path, new NbtCompound { ["Name"] = new NbtString("a\0é😀") });
+
+        using (var gzip = new GZipStream(File.OpenRead(path), CompressionMode.Decompress))
+        using (var raw = new MemoryStream())
+        {
+            gzip.CopyTo(raw);
+            byte[] name = [0x00, 0x0B, 0x61, 0xC0, 0x80, 0xC3, 0xA9, 0xED, 0xA0, 0xBD, 0xED, 0xB8, 0x80];
+            Assert.True(raw.ToArray().AsSpan().IndexOf(name) > 0);
+        }
+        Assert.Equal("a\0é😀", NbtFile.Read(path).GetString("Name"));
     }
 }

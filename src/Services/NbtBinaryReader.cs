@@ -178,7 +178,17 @@ internal ref struct NbtBinaryReader
     private string Str()
     {
         var len = BinaryPrimitives.ReadUInt16BigEndian(Take(2));
-        return len == 0 ? "" : Encoding.UTF8.GetString(Take(len));
+        // Modified UTF-8 (see NbtBinaryWriter.WriteString): one UTF-16 unit per 1, 2 or 3 bytes.
+        var bytes = Take(len);
+        var sb = new StringBuilder(len);
+        for (int i = 0; i < bytes.Length; i++)
+        {
+            int b = bytes[i];
+            if (b < 0x80) sb.Append((char)b);
+            else if (b < 0xE0) sb.Append((char)((b & 0x1F) << 6 | bytes[++i] & 0x3F));
+            else sb.Append((char)((b & 0x0F) << 12 | (bytes[++i] & 0x3F) << 6 | bytes[++i] & 0x3F));
+        }
+        return sb.ToString();
     }
 
     public NbtCompound ReadRoot()

@@ -37,13 +37,20 @@ namespace MCStudio.Services
         }
         void WriteString(string value)
         {
-            // Encoding.UTF8 gives standard UTF-8, so a character outside the basic plane is
-            // written as four bytes rather than a surrogate pair.
-            var bytes = Encoding.UTF8.GetBytes(value);
+            // Java's modified UTF-8, as the game reads it: NUL takes two bytes, and each UTF-16
+            // unit is encoded alone, so a character outside the basic plane is a surrogate pair
+            // of three bytes each.
+            var bytes = new List<byte>(value.Length);
+            foreach (char c in value)
+            {
+                if (c != 0 && c < 0x80) bytes.Add((byte)c);
+                else if (c < 0x800) bytes.AddRange([(byte)(0xC0 | c >> 6), (byte)(0x80 | c & 0x3F)]);
+                else bytes.AddRange([(byte)(0xE0 | c >> 12), (byte)(0x80 | c >> 6 & 0x3F), (byte)(0x80 | c & 0x3F)]);
+            }
             // The length prefix is a signed 16-bit count of UTF-8 bytes, not characters, so a
             // string over 32767 bytes wraps to a negative prefix.
-            WriteInt16((short)bytes.Length);
-            Write(bytes);
+            WriteInt16((short)bytes.Count);
+            Write(bytes.ToArray());
         }
 
         public void WriteRoot(NbtCompound root)
