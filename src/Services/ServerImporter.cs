@@ -30,7 +30,10 @@ public static class ServerImporter
     {
         if (!Directory.Exists(dir)) return false;
         bool hasProps = File.Exists(Path.Combine(dir, "server.properties"));
-        bool hasJar   = Directory.EnumerateFiles(dir, "*.jar").Any();
+        bool hasJar;
+        // A folder the user may not read is no server to import, so a scan skips it.
+        try { hasJar = Directory.EnumerateFiles(dir, "*.jar").Any(); }
+        catch (UnauthorizedAccessException) { return false; }
         bool hasWorld = Directory.Exists(Path.Combine(dir, "world")) ||
                         File.Exists(Path.Combine(dir, "level.dat"));
         // A jar on its own is not enough, so folders that only hold jars are not taken as servers.
