@@ -85,10 +85,10 @@ public partial class MainWindow
             var hours = Math.Max(1, p.BackupIntervalHours);
             // A profile with no LastBackupAt has never been backed up, so it is due straight away.
             if (p.LastBackupAt is DateTime last && DateTime.Now - last < TimeSpan.FromHours(hours)) continue;
-            await RunBackupAsync(p, auto: true);
-            // At most one backup runs per call. Profiles that are due later in the list wait for
-            // the next check, so two worlds are never packed back to back in one pass.
-            return; // 一轮只做一个，下一轮再看别的实例
+            // At most one backup succeeds per call. Profiles that are due later in the list wait for
+            // the next check; after a failed one the next due profile is tried, so a profile that
+            // always fails does not hold back the others.
+            if (await RunBackupAsync(p, auto: true)) return; // 一轮只做一个，下一轮再看别的实例
         }
     }
 

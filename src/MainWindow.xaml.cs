@@ -448,14 +448,13 @@ namespace MCStudio
                 TxtUptime.Text = "";
                 return;
             }
-            // The display uses Hours, not TotalHours, so uptime wraps after 24 hours. For example
-            // 26 h 5 min shows as 02:05:00.
+            // The hours are the total, so 26 h 5 min shows as 26:05:00.
             var up = DateTime.Now - r.StartedAt.Value;
             r.RefreshStats();
             // MemoryBytes is turned into GB with three divisions by 1024. For example 2147483648
             // bytes shows as "2.0 GB".
             var mem = r.MemoryBytes > 0 ? $" · 内存 {r.MemoryBytes / 1024.0 / 1024 / 1024:0.0} GB" : "";
-            TxtUptime.Text = $"运行 {up.Hours:00}:{up.Minutes:00}:{up.Seconds:00}{mem}";
+            TxtUptime.Text = $"运行 {(int)up.TotalHours:00}:{up.Minutes:00}:{up.Seconds:00}{mem}";
             _tickCount++;
             // 每 30 秒问一次当前在线人数
             if (_tickCount % 30 == 0 && r.State == ServerState.Running)

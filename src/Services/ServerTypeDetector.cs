@@ -165,19 +165,19 @@ public static class ServerTypeDetector
             catch { }
         }
 
-        // 2. 加载器库目录（libraries/net/fabricmc/fabric-loader/<版本>）
+        // 2. 加载器库目录（libraries/net/fabricmc/intermediary/<游戏版本>）
         foreach (var libDir in new[]
         {
             Path.Combine(dir, "libraries", "net", "neoforged", "neoforge"),
             Path.Combine(dir, "libraries", "net", "minecraftforge", "forge"),
-            Path.Combine(dir, "libraries", "net", "fabricmc", "fabric-loader"),
+            Path.Combine(dir, "libraries", "net", "fabricmc", "intermediary"),
         })
         {
             if (!Directory.Exists(libDir)) continue;
             var versions = Directory.GetDirectories(libDir).Select(Path.GetFileName).Where(v => v != null).ToList();
             if (versions.Count == 0) continue;
-            // 目录名可能是 "26.1-57.0.9"，只取第一个版本号
-            var m = VersionRegex.Match(versions.OrderByDescending(v => v).First());
+            // 目录名可能是 "26.1-57.0.9"，只取第一个版本号；按版本号数值排，1.20 高于 1.9
+            var m = VersionRegex.Match(versions.OrderByDescending(v => System.Version.TryParse(VersionRegex.Match(v!).Value, out var ver) ? ver : new System.Version()).First());
             if (m.Success) return m.Groups[1].Value;
         }
 
