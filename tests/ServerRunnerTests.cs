@@ -43,6 +43,7 @@ public class ServerRunnerTests
             await running;
 
             var joined = Until(runner, () => runner.OnlinePlayers.Contains("Steve"));
+            Task left;
             using (var client = new TcpClient())
             {
                 await client.ConnectAsync(IPAddress.Loopback, port);
@@ -57,9 +58,11 @@ public class ServerRunnerTests
                 runner.SendCommand("list");
                 Assert.Equal(1, await listed.Task.WaitAsync(Timeout));
                 Assert.Contains("STEVE", runner.OnlinePlayers);
+                // Subscribed before the client closes, so a quick leave is not missed.
+                left = Until(runner, () => runner.Players == 0);
             }
 
-            await Until(runner, () => runner.Players == 0);
+            await left;
             Assert.DoesNotContain("Steve", runner.OnlinePlayers);
         }
         finally
