@@ -177,7 +177,8 @@ public static class ServerTypeDetector
             var versions = Directory.GetDirectories(libDir).Select(Path.GetFileName).Where(v => v != null).ToList();
             if (versions.Count == 0) continue;
             // 目录名可能是 "26.1-57.0.9"，只取第一个版本号；按版本号数值排，1.20 高于 1.9
-            var m = VersionRegex.Match(versions.OrderByDescending(v => System.Version.TryParse(VersionRegex.Match(v!).Value, out var ver) ? ver : new System.Version()).First());
+            var m = versions.Select(v => VersionRegex.Match(v!))
+                .OrderByDescending(x => System.Version.TryParse(x.Value, out var ver) ? ver : new System.Version()).First();
             if (m.Success) return m.Groups[1].Value;
         }
 
