@@ -14,85 +14,85 @@ public sealed class NbtByte : NbtTag
 {
     public sbyte Value;
     public NbtByte(sbyte v) { Value = v; }
-    public override byte Type => 1;
+    public override byte Type => NbtType.Byte;
 }
 
 public sealed class NbtShort : NbtTag
 {
     public short Value;
     public NbtShort(short v) { Value = v; }
-    public override byte Type => 2;
+    public override byte Type => NbtType.Short;
 }
 
 public sealed class NbtInt : NbtTag
 {
     public int Value;
     public NbtInt(int v) { Value = v; }
-    public override byte Type => 3;
+    public override byte Type => NbtType.Int;
 }
 
 public sealed class NbtLong : NbtTag
 {
     public long Value;
     public NbtLong(long v) { Value = v; }
-    public override byte Type => 4;
+    public override byte Type => NbtType.Long;
 }
 
 public sealed class NbtFloat : NbtTag
 {
     public float Value;
     public NbtFloat(float v) { Value = v; }
-    public override byte Type => 5;
+    public override byte Type => NbtType.Float;
 }
 
 public sealed class NbtDouble : NbtTag
 {
     public double Value;
     public NbtDouble(double v) { Value = v; }
-    public override byte Type => 6;
+    public override byte Type => NbtType.Double;
 }
 
 public sealed class NbtString : NbtTag
 {
     public string Value;
     public NbtString(string v) { Value = v ?? ""; }
-    public override byte Type => 8;
+    public override byte Type => NbtType.String;
 }
 
 public sealed class NbtByteArray : NbtTag
 {
     public byte[] Value;
     public NbtByteArray(byte[] v) { Value = v; }
-    public override byte Type => 7;
+    public override byte Type => NbtType.ByteArray;
 }
 
 public sealed class NbtIntArray : NbtTag
 {
     public int[] Value;
     public NbtIntArray(int[] v) { Value = v; }
-    public override byte Type => 11;
+    public override byte Type => NbtType.IntArray;
 }
 
 public sealed class NbtLongArray : NbtTag
 {
     public long[] Value;
     public NbtLongArray(long[] v) { Value = v; }
-    public override byte Type => 12;
+    public override byte Type => NbtType.LongArray;
 }
 
 public sealed class NbtList : NbtTag
 {
     public byte ElementType;
     public List<NbtTag> Items = new();
-    public NbtList(byte elementType = 0) { ElementType = elementType; }
-    public override byte Type => 9;
+    public NbtList(byte elementType = NbtType.End) { ElementType = elementType; }
+    public override byte Type => NbtType.List;
 }
 
 public sealed class NbtCompound : NbtTag
 {
     public List<KeyValuePair<string, NbtTag>> Items = new();
 
-    public override byte Type => 10;
+    public override byte Type => NbtType.Compound;
 
     public NbtTag? this[string key]
     {
@@ -195,26 +195,26 @@ internal ref struct NbtBinaryReader
     {
         if (_data.Length == 0) return new NbtCompound();
         var type = Byte();
-        if (type == 0) return new NbtCompound();
+        if (type == NbtType.End) return new NbtCompound();
         _ = Str(); // root name
-        if (type != 10) throw new System.IO.InvalidDataException("NBT 根标签不是 Compound");
-        return (NbtCompound)Payload(10)!;
+        if (type != NbtType.Compound) throw new System.IO.InvalidDataException("NBT 根标签不是 Compound");
+        return (NbtCompound)Payload(NbtType.Compound)!;
     }
 
     private NbtTag? Payload(byte type) => type switch
     {
-        1 => new NbtByte((sbyte)Byte()),
-        2 => new NbtShort(Int16()),
-        3 => new NbtInt(Int32()),
-        4 => new NbtLong(Int64()),
-        5 => new NbtFloat(BitConverter.Int32BitsToSingle(Int32())),
-        6 => new NbtDouble(BitConverter.Int64BitsToDouble(Int64())),
-        7 => new NbtByteArray(Take(Int32()).ToArray()),
-        8 => new NbtString(Str()),
-        9 => ListPayload(),
-        10 => CompoundPayload(),
-        11 => IntArrayPayload(),
-        12 => LongArrayPayload(),
+        NbtType.Byte => new NbtByte((sbyte)Byte()),
+        NbtType.Short => new NbtShort(Int16()),
+        NbtType.Int => new NbtInt(Int32()),
+        NbtType.Long => new NbtLong(Int64()),
+        NbtType.Float => new NbtFloat(BitConverter.Int32BitsToSingle(Int32())),
+        NbtType.Double => new NbtDouble(BitConverter.Int64BitsToDouble(Int64())),
+        NbtType.ByteArray => new NbtByteArray(Take(Int32()).ToArray()),
+        NbtType.String => new NbtString(Str()),
+        NbtType.List => ListPayload(),
+        NbtType.Compound => CompoundPayload(),
+        NbtType.IntArray => IntArrayPayload(),
+        NbtType.LongArray => LongArrayPayload(),
         _ => null
     };
 
@@ -237,7 +237,7 @@ internal ref struct NbtBinaryReader
         while (true)
         {
             var type = Byte();
-            if (type == 0) break;
+            if (type == NbtType.End) break;
             var name = Str();
             var t = Payload(type);
             if (t != null) c.Items.Add(new KeyValuePair<string, NbtTag>(name, t));
