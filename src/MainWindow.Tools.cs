@@ -419,8 +419,8 @@ public partial class MainWindow
 
         ShowOverlay("联机诊断", panel, 700, ("复制分享文案", false, () => { try { Clipboard.SetText(share); ShowToast("已复制分享文案"); } catch { } }), ("放行防火墙", false, () =>
         {
-            if (NetworkService.TryAddFirewallRule(port, out var msg)) ShowToast(msg);
-            else ShowToast(msg);
+            NetworkService.TryAddFirewallRule(port, out var msg);
+            ShowToast(msg);
         }), ("关闭", true, HideOverlay));
     }
 

@@ -169,8 +169,7 @@ namespace MCStudio
             // The console is re-rendered from the stored log before the start line is added, so
             // the new line appears after the history.
             RenderConsole(p.Id);
-            var ti = TypeOf(p);
-            AppendLogFor(p.Id, $"启动 {p.Name} · {ti.Label} · 端口 {p.Port} · 内存 {p.MemoryMb} MB", LogKind.System);
+            AppendLogFor(p.Id, $"启动 {p.Name} · {TypeOf(p).Label} · 端口 {p.Port} · 内存 {p.MemoryMb} MB", LogKind.System);
             try
             {
                 await runner.StartAsync(_javaExe, p.Dir, p.MemoryMb, p.MainJar, p.ArgsFile);
@@ -487,7 +486,7 @@ namespace MCStudio
         private void CopyLan()
         {
             var p = _selected?.Profile;
-            var text = $"{(p != null ? GetLanIp() : GetLanIp())}:{p?.Port ?? 25565}";
+            var text = $"{GetLanIp()}:{p?.Port ?? 25565}";
             try
             {
                 Clipboard.SetText(text);

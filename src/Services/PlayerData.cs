@@ -170,7 +170,7 @@ namespace MCStudio.Services
                 // does not show are kept.
                 var c = info.Source ?? new NbtCompound();
                 // Keeps the existing byte encoding of Slot; new items get an int Slot.
-                c["Slot"] = c["Slot"] is NbtByte ? (NbtTag)new NbtByte((sbyte)info.Slot) : new NbtInt(info.Slot);
+                c["Slot"] = c["Slot"] is NbtByte ? new NbtByte((sbyte)info.Slot) : new NbtInt(info.Slot);
                 c["id"] = new NbtString(info.Id);
                 // 保持 count/Count 各自的 byte/int 编码；新格式用 count，旧格式用 Count
                 if (info.Source != null && info.Source["Count"] is NbtTag old && info.Source["count"] == null)
@@ -182,7 +182,7 @@ namespace MCStudio.Services
                     c["count"] = new NbtInt(info.Count);
                     // Modern items need a components compound, so an empty one is added when it is
                     // missing.
-                    if (c["components"] == null && Modern) c["components"] = new NbtCompound();
+                    if (c["components"] == null) c["components"] = new NbtCompound();
                 }
                 else
                 {

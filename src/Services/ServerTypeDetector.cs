@@ -96,7 +96,7 @@ public static class ServerTypeDetector
             // are sorted largest first; later steps rely on that order, with jars[0] being the
             // largest.
             return Directory.GetFiles(dir, "*.jar")
-                .Where(f => { var fi = new FileInfo(f); return fi.Length > 200 * 1024; })
+                .Where(f => new FileInfo(f).Length > 200 * 1024)
                 .OrderByDescending(f => new FileInfo(f).Length)
                 .ToList();
         }

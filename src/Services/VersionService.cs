@@ -21,8 +21,8 @@ public class VersionService
     public async Task<List<VersionEntry>> GetVersionsAsync(bool includeSnapshots)
     {
         var manifest = await LoadManifestAsync();
-        var items = (includeSnapshots ? (IEnumerable<VersionEntry>)manifest.Versions
-                                      : manifest.Versions.Where(v => v.Type == "release"));
+        var items = includeSnapshots ? manifest.Versions
+                                     : manifest.Versions.Where(v => v.Type == "release");
         return items.OrderByDescending(v => v.ReleaseTime).ToList();
     }
 
