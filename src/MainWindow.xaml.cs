@@ -58,7 +58,7 @@ namespace MCStudio
 
                 var jar = Path.Combine(p.Dir, "server.jar");
                 var kindIndex = CmbServerKind.SelectedIndex;
-                // 这台机器下过吗？店里跳过
+                // 已有 server.jar 且记录的就是这个版本时跳过下载
                 var needDownload = !File.Exists(jar) || ReadStampVersion(p.Dir) != p.Version;
 
                 // Indices 2, 3 and 4 return here before anything is downloaded. The finally block
@@ -679,7 +679,7 @@ namespace MCStudio
             _store.Save(_config);
         }
 
-        // ==================== 下载店（按服务器记版本）====================
+        // ==================== 下载记录（按服务器记版本）====================
 
         private static string StampPath(string dir) => Path.Combine(dir, ".mcstudio.json");
 
