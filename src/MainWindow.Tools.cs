@@ -187,7 +187,7 @@ public partial class MainWindow
             if (CmbBackupInterval.Items.Count == 0)
             {
                 foreach (var h in new[] { 1, 3, 6, 12, 24 })
-                    CmbBackupInterval.Items.Add(new ComboBoxItem { Content = h == 24 ? "每 24 小时" : $"每 {h} 小时", Tag = h, Style = Res("ComboItem") });
+                    CmbBackupInterval.Items.Add(new ComboBoxItem { Content = $"每 {h} 小时", Tag = h, Style = Res("ComboItem") });
                 foreach (var k in new[] { 3, 5, 10, 20 })
                     CmbBackupKeep.Items.Add(new ComboBoxItem { Content = $"{k} 份", Tag = k, Style = Res("ComboItem") });
             }
